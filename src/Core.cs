@@ -5,6 +5,8 @@ using HarmonyLib;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(BluePrinceNotes.Core), "BluePrinceNotes", "1.0.0", "")]
+
 namespace BluePrinceNotes;
 
 /// <summary>

@@ -59,9 +59,9 @@ internal static class CodeGuard
         return $"{list.Count}/{active} active";
     }
 
-    public static void Tick(bool record = false)
+    public static void Tick(bool afterGame = false)
     {
-        if (Engaged) Zero(record);
+        if (Engaged) Zero(afterGame);
     }
 
     public static void Release()

@@ -381,7 +381,7 @@ internal sealed class Notebook
             if (_repeat.Fire(KeyCode.Delete)) _buffer.Delete(ctrl, now);
             // A plain Backspace comes through inputString as '\b' below; only Ctrl+Backspace is
             // handled here.
-            if (ctrl && _repeat.Fire(KeyCode.Backspace)) _buffer.Backspace(wordLeft: true, now);
+            if (ctrl && _repeat.Fire(KeyCode.Backspace)) _buffer.Backspace(word: true, now);
 
             // Tab types four spaces, but not while Ctrl or Alt is held.
             bool altHeld = Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt);
@@ -471,7 +471,7 @@ internal sealed class Notebook
 
             if (at >= 0 && at != _buffer.Caret)
             {
-                _buffer.MoveTo(at, select: true);
+                _buffer.MoveTo(at, extend: true);
                 _goalX = float.NaN;
             }
         }

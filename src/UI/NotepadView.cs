@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Il2CppTMPro;
 using Il2CppInterop.Runtime;
@@ -9,7 +10,7 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using UnityEngine.TextCore;
 using UnityEngine.UI;
-using BluePrinceNotes.Core;
+using static BluePrinceNotes.Core;
 
 namespace BluePrinceNotes.UI
 {
@@ -803,6 +804,33 @@ namespace BluePrinceNotes.UI
         private bool Same(TMP_CharacterInfo c, int k) =>
             c.origin == _origin[k] && c.xAdvance == _advance[k]
             && c.lineNumber == _lineOf[k] && c.index == _index[k] && c.character == _char[k];
+
+        // Copies the first _n2 characters' fields straight from the array's
+        // native memory; false when the direct read is unavailable or the copy
+        // disagrees with the interop read, and the caller then reads them.
+        private bool ReadDirect(Il2CppStructArray<TMP_CharacterInfo> glyphs)
+        {
+            if (!DirectLayout()) return false;
+            if (_n2 == 0) return true;
+            // An IL2CPP array's elements start after its four-pointer header: class, monitor,
+            // bounds and length.
+            IntPtr first = glyphs.Pointer + 4 * IntPtr.Size;
+            for (int i = 0; i < _n2; i++)
+            {
+                IntPtr c = first + i * _ciStride;
+                _origin[i] = BitConverter.Int32BitsToSingle(Marshal.ReadInt32(c, _oOrigin));
+                _advance[i] = BitConverter.Int32BitsToSingle(Marshal.ReadInt32(c, _oAdvance));
+                _lineOf[i] = Marshal.ReadInt32(c, _oLine);
+                _index[i] = Marshal.ReadInt32(c, _oIndex);
+                _char[i] = (char)Marshal.ReadInt16(c, _oChar);
+            }
+            // The first and the last character are checked against the interop read; on a
+            // mismatch the direct read is turned off for good, so this logs once.
+            if (Same(glyphs[0], 0) && Same(glyphs[_n2 - 1], _n2 - 1)) return true;
+            Log.Warning("[Notepad] fast text layout disagrees with the interop read; turning it off");
+            _ciStride = 0;
+            return false;
+        }
 
         // Finds the native offsets of the fields Relayout copies; false when
         // the class or any field is missing or out of range.

@@ -27,6 +27,9 @@ namespace Stubs
 
         public MelonMod Mod { get; }
 
+        private static readonly FaceInfo Face = new() { pointSize = 100, ascentLine = 80, descentLine = -20, lineHeight = 120 };
+        private static Object[] _assets;
+
         /// <summary>
         /// A fresh world (no objects but the engine's own, no preferences, no input), the game's
         /// scene laid out, and the mod found through the assembly's MelonInfo attribute, created
@@ -34,8 +37,16 @@ namespace Stubs
         /// </summary>
         public Host(Assembly mod)
         {
+            // The game's assets (fonts, the pointer texture) are loaded once and stay, as do the
+            // objects kept with HideAndDontSave.
+            _assets ??= new Object[]
+            {
+                new TMP_FontAsset { name = "HandCAVE SDF - GENERIC", faceInfo = Face },
+                new TMP_FontAsset { name = "TypeNeat SDF", faceInfo = Face },
+                new Texture2D(64, 64, TextureFormat.RGBA32, false) { name = "1-CURSOR" },
+            };
             foreach (Object o in Object.Live.ToList())
-                if ((o.hideFlags & HideFlags.DontSave) != HideFlags.DontSave) Object.Destroy(o);
+                if ((o.hideFlags & HideFlags.DontSave) != HideFlags.DontSave && Array.IndexOf(_assets, o) < 0) Object.Destroy(o);
             MelonPreferences.Categories.Clear();
             Input.Held.Clear(); Input.Down.Clear();
             Array.Clear(Input.Buttons); Array.Clear(Input.Pressed);
@@ -47,10 +58,6 @@ namespace Stubs
             CustomCursorRenderer.DrawCursor = true;
             UIScreen.AnyOpened = false;
 
-            var face = new FaceInfo { pointSize = 100, ascentLine = 80, descentLine = -20, lineHeight = 120 };
-            new TMP_FontAsset { name = "HandCAVE SDF - GENERIC", faceInfo = face };
-            new TMP_FontAsset { name = "TypeNeat SDF", faceInfo = face };
-            new Texture2D(64, 64, TextureFormat.RGBA32, false) { name = "1-CURSOR" };
             LayScene();
 
             var info = mod.GetCustomAttribute<MelonInfoAttribute>()

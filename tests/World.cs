@@ -51,7 +51,7 @@ internal sealed class World : IDisposable
     public string PlayerState => PlayerFsm.ActiveStateName;
 
     /// <summary>The line showing <paramref name="text"/>, to click on.</summary>
-    public (int X, int Y, string Text) Line(string text) => Lines.First(l => l.Text.Contains(text));
+    public (int X, int Y, string Text) Line(string text) => Lines.First(l => l.Text == text);
 
     /// <summary>The player free long enough, then the hotkey.</summary>
     public void Open()

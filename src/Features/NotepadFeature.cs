@@ -283,7 +283,8 @@ public class NotepadFeature : Feature
         if (Time.frameCount != _openedFrame)
         {
             // Not on the frame it opened, so the key that opened it doesn't close it again.
-            if (_key.Down() || _book.HandleInput(_view)) BeginClose();
+            // Closing hides the page, so nothing is drawn after it.
+            if (_key.Down() || _book.HandleInput(_view)) { BeginClose(); return; }
         }
         Render();
     }

@@ -40,6 +40,7 @@ public class JobTests
         using var w = new World();
         w.Open();
         Assert.Equal("QUICK FROZEN", w.PlayerState);
+        Assert.DoesNotContain("freezing again", w.Log);
         Assert.Contains("Notes", w.Screen);
         Assert.Contains("No notes yet. Press Ctrl+N to start one.", w.Screen);
         Assert.Equal(0.5f, Find<Image>("Dim").color.a);
@@ -248,6 +249,9 @@ public class JobTests
         Assert.DoesNotContain("Banana", w.Screen);
         w.Host.Key("Escape");
         var row = w.Line("Banana");
+        w.Host.Move(row.X + 20, row.Y - 15);
+        w.Host.Move(row.X + 24, row.Y - 15);
+        Assert.Equal(row.Y, w.Line("»").Y);
         w.Host.Click(row.X + 20, row.Y - 15);
         Assert.DoesNotContain("Apple", w.Screen);
         Assert.Contains("Banana", w.Screen);

@@ -61,3 +61,55 @@ public class PureRulesTests
         Assert.Equal(0, Px(0, 0)[3]);
     }
 }
+
+/// <summary>The features' lifecycle as Core runs it.</summary>
+public class FeatureRulesTests
+{
+    private sealed class Probe : Features.Feature
+    {
+        public override string Name => "Probe";
+        public int TurnedOff;
+        protected override void OnTurnedOff() => TurnedOff++;
+    }
+
+    [Fact]
+    public void PollEnabledCallsOnTurnedOffOnlyOnAnOnToOffEdge()
+    {
+        Core.Log = new MelonLogger.Instance("test");
+        Core.Prefs = MelonPreferences.CreateCategory("probe tests");
+        var f = new Probe();
+        f.Init();
+        MelonPreferences_Entry<bool> enabled = Core.Prefs.CreateEntry("Probe_Enabled", true);
+        f.PollEnabled();
+        Assert.Equal(0, f.TurnedOff);
+        enabled.Value = false;
+        f.PollEnabled();
+        f.PollEnabled();
+        Assert.Equal(1, f.TurnedOff);
+        enabled.Value = true;
+        f.PollEnabled();
+        Assert.Equal(1, f.TurnedOff);
+        enabled.Value = false;
+        f.PollEnabled();
+        Assert.Equal(2, f.TurnedOff);
+    }
+
+    [Fact]
+    public void RunLogsThreeErrorsAndThenNoMore()
+    {
+        var log = new System.IO.StringWriter();
+        System.IO.TextWriter was = System.Console.Out;
+        System.Console.SetOut(log);
+        try
+        {
+            Core.Log = new MelonLogger.Instance("test");
+            var f = new Probe();
+            int ran = 0;
+            for (int i = 0; i < 5; i++) Core.Run(f, () => { ran++; throw new System.Exception("boom"); });
+            Assert.Equal(5, ran);
+            Assert.Equal(3, log.ToString().Split("boom").Length - 1);
+            Assert.Equal(1, log.ToString().Split("further errors suppressed").Length - 1);
+        }
+        finally { System.Console.SetOut(was); }
+    }
+}

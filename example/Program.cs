@@ -29,7 +29,7 @@ while ((line = Console.ReadLine()) != null)
             case "focus": host.Focus(a[0] == "on"); break;
             case "day": host.Day(a[0] == "on"); break;
             case "menu": host.Menu(a[0] == "on"); break;
-            case "player": host.Player(a[0 .. ^1] is var s ? string.Join(' ', s) : "", bool.Parse(a[^1])); break;
+            case "player": host.Player(string.Join(' ', a[..^1]), bool.Parse(a[^1])); break;
             case "scene": host.Scene(arg); break;
             case "set": host.Set(a[0], a.Length > 1 ? string.Join(' ', a[1..]) : ""); break;
             case "show":

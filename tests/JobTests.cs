@@ -244,17 +244,19 @@ public class JobTests
         Assert.Equal(w.Line("Apple pie").Y, w.Line("»").Y);
         w.Host.Wheel(1);
         Assert.Equal(w.Line("Café crème").Y, w.Line("»").Y);
+        w.Host.Key("Home");
         w.Host.Key("Return");
-        Assert.Contains("Café crème", w.Screen);
-        Assert.DoesNotContain("Banana", w.Screen);
+        Assert.Contains("Banana", w.Screen);
+        Assert.DoesNotContain("Apple pie", w.Screen);
         w.Host.Key("Escape");
-        var row = w.Line("Banana");
+        var row = w.Line("Apple pie");
         w.Host.Move(row.X + 20, row.Y - 15);
         w.Host.Move(row.X + 24, row.Y - 15);
         Assert.Equal(row.Y, w.Line("»").Y);
+        row = w.Line("Café crème");
         w.Host.Click(row.X + 20, row.Y - 15);
-        Assert.DoesNotContain("Apple", w.Screen);
-        Assert.Contains("Banana", w.Screen);
+        Assert.Contains("Café crème", w.Screen);
+        Assert.DoesNotContain("Banana", w.Screen);
     }
 
     [Fact]

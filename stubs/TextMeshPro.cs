@@ -73,13 +73,21 @@ namespace Il2CppTMPro
         public float lineSpacing { get; set; }
         public float paragraphSpacing { get; set; }
 
-        public TMP_TextInfo textInfo
+        // Everything the layout depends on; a change lays the text out again on the next read.
+        private string LayoutKey
         {
             get
             {
                 Rect r = rectTransform.rect;
-                string key = $"{_text}|{fontSize}|{r.xMin}|{r.yMax}|{r.width}|{textWrappingMode}";
-                if (key != _laidFor) ForceMeshUpdate(false, false);
+                return $"{_text}|{fontSize}|{r.xMin}|{r.yMax}|{r.width}|{textWrappingMode}";
+            }
+        }
+
+        public TMP_TextInfo textInfo
+        {
+            get
+            {
+                if (LayoutKey != _laidFor) ForceMeshUpdate(false, false);
                 return _info;
             }
         }
@@ -87,7 +95,7 @@ namespace Il2CppTMPro
         public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing)
         {
             Rect r = rectTransform.rect;
-            _laidFor = $"{_text}|{fontSize}|{r.xMin}|{r.yMax}|{r.width}|{textWrappingMode}";
+            _laidFor = LayoutKey;
             _info = Lay(_text, textWrappingMode == TextWrappingModes.NoWrap ? float.PositiveInfinity : r.width, r.xMin, r.yMax);
         }
 

@@ -417,6 +417,8 @@ public class JobTests
         Assert.Equal("QUICK FROZEN", w.PlayerState);
         w.Host.Set("Notepad_Key", "Ctrl+Nothing");
         Assert.Contains("can't parse hotkey 'Ctrl+Nothing', using the default", w.Log);
+        w.Host.Set("Notepad_Key", "Ctrl+1");
+        Assert.Contains("can't parse hotkey 'Ctrl+1', using the default", w.Log);
         w.Host.Key("F2");
         w.Host.Wait(0.2);
         Assert.Equal("State 1", w.PlayerState);

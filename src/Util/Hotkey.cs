@@ -37,8 +37,8 @@ internal readonly struct Hotkey
                 case "alt": alt = true; break;
                 default:
                     // An unknown token leaves the key as None, so "Ctrl+Foo" falls back rather
-                    // than binding Ctrl alone.
-                    if (!System.Enum.TryParse(part, ignoreCase: true, out key)) key = KeyCode.None;
+                    // than binding Ctrl alone. So does a number, which names no key but a raw value.
+                    if (int.TryParse(part, out _) || !System.Enum.TryParse(part, ignoreCase: true, out key)) key = KeyCode.None;
                     break;
             }
         }

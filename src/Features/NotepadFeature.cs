@@ -231,7 +231,7 @@ public class NotepadFeature : Feature
         if (!Player.IsFree()) return $"the player is busy (state '{Player.State}')";
         // The player must have been free for 1.1 s without a break, as FreeBeforeOpen says, so a
         // key pressed just as a cutscene or a freeze ends is refused.
-        if (_freeSince < 0f || Time.unscaledTime - _freeSince < 1.1f) return "the player only just got free";
+        if (_freeSince < 0f || Time.unscaledTime - _freeSince < FreeBeforeOpen) return "the player only just got free";
         message = null;
         return null;
     }
@@ -309,13 +309,13 @@ public class NotepadFeature : Feature
         {
             // The count restarts when more than 3 s have passed since the window began. So at most
             // five refreezes fit in one 3 s window, and the sixth closes the notepad.
-            if (Time.unscaledTime - _refreezeWindowStart > 3f)
+            if (Time.unscaledTime - _refreezeWindowStart > RefreezeWindow)
             {
                 _refreezeWindowStart = Time.unscaledTime;
                 _refreezes = 0;
             }
             _clean = false;
-            if (++_refreezes > 5) return Drop("the player keeps being unfrozen");
+            if (++_refreezes > MaxRefreezes) return Drop("the player keeps being unfrozen");
 
             Core.Log.Warning($"[{Name}] the player was unfrozen while the notepad is open (state '{state}'); freezing again");
             Player.Send("QuickFreeze");
@@ -360,7 +360,7 @@ public class NotepadFeature : Feature
         // been held for two frames in a row. For example, a key let go at 0.05 s has two clear
         // frames well before 0.15 s, so the unfreeze waits for 0.15 s; a mouse button held the
         // whole time forces the unfreeze at 1 s.
-        if (elapsed < 1f && (_releasedFrames < 2 || elapsed < 0.15f)) return;
+        if (elapsed < MaxUnfreezeDelay && (_releasedFrames < 2 || elapsed < MinUnfreezeDelay)) return;
 
         FinishClose();
     }

@@ -178,10 +178,10 @@ internal static class NotebookPaper {
                 int iy = (int)sy;
                 float fx = sx - ix;
                 float fy = sy - iy;
-                int i0 = (iy * (w / 4 + 2)) + ix;
+                int i0 = (iy * gridW) + ix;
                 float low = Lerp(
                     Lerp(stainGrid[i0], stainGrid[i0 + 1], fx),
-                    Lerp(stainGrid[i0 + w / 4 + 2], stainGrid[i0 + w / 4 + 2 + 1], fx), fy
+                    Lerp(stainGrid[i0 + gridW], stainGrid[i0 + gridW + 1], fx), fy
                 );
 
                 float body = Fbm(px / (0.9f * s), py / (0.9f * s), 3, g.Seed + 23);
@@ -191,8 +191,8 @@ internal static class NotebookPaper {
                 paper *= 1f + (0.035f * ((body - 0.5f) * 2)) + (0.022f * ((grain - 0.5f) * 2));
 
                 // gentle darkening towards the corners
-                float nx = (px - (w * 0.5f)) / (w * 0.5f);
-                float ny = (py - (h * 0.5f)) / (h * 0.5f);
+                float nx = (px - halfW) / halfW;
+                float ny = (py - halfH) / halfH;
                 // At a corner (nx=ny=1) the paper is 7% darker.
                 paper *= 1f - (0.035f * ((nx * nx) + (ny * ny)));
 
@@ -215,7 +215,7 @@ internal static class NotebookPaper {
 
                 // stains
                 for (var id = 0; id < stains.Length; id++) {
-                    (float X, float Y, float R, float Amp, float Len) st = stains[id];
+                    var st = stains[id];
                     float dxx = px - st.X;
                     float dyy = py - st.Y;
                     float w2 = st.R * 1.3f;
@@ -228,10 +228,10 @@ internal static class NotebookPaper {
                     // Jitters d by ±0.06 so rims are not perfect circles.
                     d += 0.12f * (Noise(px / (0.5f * s), py / (0.5f * s), g.Seed + 53 + id) - 0.5f);
                     float a = st.Amp * (1f - SmoothStep(0.7f, 1f, d));
-                    if (st.Len > 0) {
+                    if (st.Streak > 0) {
                         // A Gaussian ring at d=1 with sigma of about 0.045*R, drawn only where
-                        // Streak (read as Len) is positive.
-                        a += st.Len * MathF.Exp(-(d - 1f) * (d - 1f) / 0.004f);
+                        // Streak is positive.
+                        a += st.Streak * MathF.Exp(-(d - 1f) * (d - 1f) / 0.004f);
                     }
 
                     paper = Vec3.Lerp(paper, StainTone, a);

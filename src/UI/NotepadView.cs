@@ -103,7 +103,7 @@ namespace BluePrinceNotes.UI
         private float _titleWidth;
 
         // ---- the body text -----------------------------------------------
-        private int _n2, _lines;          // laid characters and lines
+        private int _charCount, _lines;          // laid characters and lines
         private float _left, _right;       // the body rect's x edges, body-local
         private float _lineH;
         private float _asc0, _desc0;   // an empty text's line
@@ -135,7 +135,6 @@ namespace BluePrinceNotes.UI
         // header subtracted off.
         private static int _oOrigin, _oAdvance, _oLine, _oIndex, _oChar;
 
-        private static bool _ciChecked;
         private static int _ciStride = -1;
 
         // The text and geometry the body was last laid out for.
@@ -286,7 +285,7 @@ namespace BluePrinceNotes.UI
 
             // The search line and every row title share one size, so one line height serves the
             // heading above and each row below it.
-            _search.fontSize = s;     // one size, so one line height serves the heading above it and each row below
+            _search.fontSize = s;
             _empty.fontSize = 0.8f * s;
             _marker.fontSize = s;
 
@@ -300,8 +299,8 @@ namespace BluePrinceNotes.UI
             _strike.rectTransform.sizeDelta = new Vector2(0f, Mathf.Max(2f, 0.07f * s));
 
             // The highlighter sprite's 64 px height spans a mark 1.22 lines tall.
-            _rowMark.pixelsPerUnitMultiplier = 64f / (1.22f * s);
-            for (int i = 0; i < _selection.Count; i++) _selection[i].pixelsPerUnitMultiplier = 64f / (1.22f * s);
+            _rowMark.pixelsPerUnitMultiplier = HilightH / (1.22f * s);
+            for (int i = 0; i < _selection.Count; i++) _selection[i].pixelsPerUnitMultiplier = HilightH / (1.22f * s);
 
             // A new geometry invalidates the cached body layout and title width.
             _layoutKey = null;
@@ -485,7 +484,7 @@ namespace BluePrinceNotes.UI
             img.raycastTarget = false;
             // Before the first Layout, _s is 0. The multiplier is then left alone and set by
             // Layout later.
-            if (_s > 0) img.pixelsPerUnitMultiplier = 64f / (1.22f * _s);
+            if (_s > 0) img.pixelsPerUnitMultiplier = HilightH / (1.22f * _s);
             return img;
         }
 
@@ -740,15 +739,15 @@ namespace BluePrinceNotes.UI
             _body.ForceMeshUpdate(false, false);
             TMP_TextInfo info = _body.textInfo;
 
-            _n2 = Math.Max(0, info.characterCount);
+            _charCount = Math.Max(0, info.characterCount);
             _lines = Math.Max(0, info.lineCount);
 
             // The arrays only ever grow.
-            Grow(ref _origin, _n2);
-            Grow(ref _advance, _n2);
-            Grow(ref _lineOf, _n2);
-            Grow(ref _index, _n2);
-            Grow(ref _char, _n2);
+            Grow(ref _origin, _charCount);
+            Grow(ref _advance, _charCount);
+            Grow(ref _lineOf, _charCount);
+            Grow(ref _index, _charCount);
+            Grow(ref _char, _charCount);
             Grow(ref _kAt, text.Length + 1);
             Grow(ref _lFirst, _lines);
             Grow(ref _lLast, _lines);
@@ -758,15 +757,14 @@ namespace BluePrinceNotes.UI
             var glyphs = info.characterInfo;
 
             // The character count is limited to the array TMP actually returned.
-            if (glyphs == null) _n2 = 0;
-            else if (_n2 > glyphs.Length) _n2 = glyphs.Length;
+            if (glyphs == null) _charCount = 0;
+            else if (_charCount > glyphs.Length) _charCount = glyphs.Length;
 
-            Il2CppStructArray<TMP_LineInfo> lines;
             // When ReadDirect does not fill the copies, each field is read through the interop
             // structs one character at a time.
             if (!ReadDirect(glyphs))
             {
-                for (int i = 0; i < _n2; i++)
+                for (int i = 0; i < _charCount; i++)
                 {
                     var c = glyphs[i];
                     _origin[i] = c.origin;
@@ -777,7 +775,7 @@ namespace BluePrinceNotes.UI
                 }
             }
 
-            lines = info.lineInfo;
+            var lines = info.lineInfo;
             for (int l = 0; l < _lines; l++)
             {
                 var li = lines[l];
@@ -790,7 +788,7 @@ namespace BluePrinceNotes.UI
             // _kAt maps a text index to its laid character. Indices with no glyph stay at −1, and
             // KAt skips forward past them.
             for (int i = 0; i <= text.Length; i++) _kAt[i] = -1;
-            for (int i = 0; i < _n2; i++)
+            for (int i = 0; i < _charCount; i++)
                 if (_index[i] >= 0 && _index[i] < text.Length) _kAt[_index[i]] = i;
 
             _left = clip.rect.xMin; _right = clip.rect.xMax;
@@ -805,17 +803,17 @@ namespace BluePrinceNotes.UI
             c.origin == _origin[k] && c.xAdvance == _advance[k]
             && c.lineNumber == _lineOf[k] && c.index == _index[k] && c.character == _char[k];
 
-        // Copies the first _n2 characters' fields straight from the array's
+        // Copies the first _charCount characters' fields straight from the array's
         // native memory; false when the direct read is unavailable or the copy
         // disagrees with the interop read, and the caller then reads them.
         private bool ReadDirect(Il2CppStructArray<TMP_CharacterInfo> glyphs)
         {
             if (!DirectLayout()) return false;
-            if (_n2 == 0) return true;
+            if (_charCount == 0) return true;
             // An IL2CPP array's elements start after its four-pointer header: class, monitor,
             // bounds and length.
             IntPtr first = glyphs.Pointer + 4 * IntPtr.Size;
-            for (int i = 0; i < _n2; i++)
+            for (int i = 0; i < _charCount; i++)
             {
                 IntPtr c = first + i * _ciStride;
                 _origin[i] = BitConverter.Int32BitsToSingle(Marshal.ReadInt32(c, _oOrigin));
@@ -826,7 +824,7 @@ namespace BluePrinceNotes.UI
             }
             // The first and the last character are checked against the interop read; on a
             // mismatch the direct read is turned off for good, so this logs once.
-            if (Same(glyphs[0], 0) && Same(glyphs[_n2 - 1], _n2 - 1)) return true;
+            if (Same(glyphs[0], 0) && Same(glyphs[_charCount - 1], _charCount - 1)) return true;
             Log.Warning("[Notepad] fast text layout disagrees with the interop read; turning it off");
             _ciStride = 0;
             return false;
@@ -893,16 +891,15 @@ namespace BluePrinceNotes.UI
         private (float x, int line) Pos(int i)
         {
             // With nothing laid out, every index sits at the text's left edge on line 0.
-            if (_n2 == 0) return (_left, 0);
+            if (_charCount == 0) return (_left, 0);
 
-            bool inBounds = i < _laidText.Length;
-            int k = inBounds ? KAt(i) : -1;
+            int k = i < _laidText.Length ? KAt(i) : -1;
 
             return k >= 0 ? (_origin[k], _lineOf[k]) : CaretAtEnd();
 
             (float x, int line) CaretAtEnd()
             {
-                int last = _n2 - 1;
+                int last = _charCount - 1;
                 // After a final newline the caret is at the start of the next, blank line;
                 // otherwise it sits at the last glyph's right edge.
                 bool afterNewline = _char[last] == '\n';
@@ -938,8 +935,8 @@ namespace BluePrinceNotes.UI
             {
                 // A trailing newline adds a blank line the layout does not count, and an empty
                 // note still has one line.
-                if (_n2 <= 0) return Math.Max(1, _lines);
-                return _char[_n2 - 1] == '\n' ? _lines + 1 : Math.Max(1, _lines);
+                if (_charCount <= 0) return Math.Max(1, _lines);
+                return _char[_charCount - 1] == '\n' ? _lines + 1 : Math.Max(1, _lines);
             }
         }
 
@@ -949,7 +946,7 @@ namespace BluePrinceNotes.UI
         private void DrawSelection(int start, int end)
         {
             int spans = 0;
-            if (end > start && _n2 > 0)
+            if (end > start && _charCount > 0)
             {
                 var (x0, l0) = Pos(start);
                 var (x1, l1) = Pos(end);
@@ -1002,7 +999,7 @@ namespace BluePrinceNotes.UI
 
         public int Vertical(int caret, int dir, ref float goalX)
         {
-            if (_n2 == 0) return caret;
+            if (_charCount == 0) return caret;
             var (x, line) = Pos(caret);
             // A NaN goal means vertical movement is just starting, so it is taken from the caret.
             // Later Up and Down keep the column across short lines.
@@ -1041,14 +1038,14 @@ namespace BluePrinceNotes.UI
             int line = Pos(caret).line;
             // On the blank line after a trailing newline there is no laid line, so the caret
             // stays.
-            if (_n2 == 0 || line >= _lines) return caret;
+            if (_charCount == 0 || line >= _lines) return caret;
             return _index[_lFirst[line]];
         }
 
         public int End(int caret)
         {
             int line = Pos(caret).line;
-            if (_n2 == 0 || line >= _lines) return caret;
+            if (_charCount == 0 || line >= _lines) return caret;
 
             int k = LineEndIndex(line);
 
@@ -1096,10 +1093,10 @@ namespace BluePrinceNotes.UI
             }
 
             int end = LineEndIndex(line);
-            var (endX, _) = Pos(end);
+            var (endX, endLine) = Pos(end);
             // The line's end is taken only if it is strictly nearer and lays out on this same
             // line.
-            if (Pos(end).line == line && Mathf.Abs(endX - x) < bestDistance) best = end;
+            if (endLine == line && Mathf.Abs(endX - x) < bestDistance) best = end;
             return best;
         }
 
@@ -1198,7 +1195,7 @@ namespace BluePrinceNotes.UI
         public int IndexAt(Vector2 screen, int beyond = 0)
         {
             if (!BodyLine(screen, beyond, out int line, out float x)) return -1;
-            return _n2 == 0 ? 0 : AtX(line, x);
+            return _charCount == 0 ? 0 : AtX(line, x);
         }
 
         // The character under a screen position: the first one on its line
@@ -1206,7 +1203,7 @@ namespace BluePrinceNotes.UI
         public int CharAt(Vector2 screen)
         {
             if (!BodyLine(screen, beyond: 0, out int line, out float x)) return -1;
-            if (_n2 == 0) return 0;
+            if (_charCount == 0) return 0;
 
 
             if (line >= _lines)
@@ -1404,18 +1401,18 @@ namespace BluePrinceNotes.UI
         /// </summary>
         internal static TMP_FontAsset FindFont(string want, out bool fallback)
         {
-            TMP_FontAsset byName = null, byCabinetFamily = null;
+            TMP_FontAsset byName = null, byFallbackName = null;
             foreach (TMP_FontAsset f in Resources.FindObjectsOfTypeAll<TMP_FontAsset>())
             {
                 if (f == null) continue;
                 // The asked-for name matches ignoring case; the fallback name must match exactly.
                 // The first match of each wins.
                 if (byName == null && f.name.Equals(want, StringComparison.OrdinalIgnoreCase)) byName = f;
-                if (byCabinetFamily == null && f.name == FallbackFont) byCabinetFamily = f;
+                if (byFallbackName == null && f.name == FallbackFont) byFallbackName = f;
             }
             fallback = byName == null;
             if (byName != null) return byName;
-            if (byCabinetFamily != null) return byCabinetFamily;
+            if (byFallbackName != null) return byFallbackName;
             // Reading the TMP default can throw when its settings are not loaded; that counts as
             // no font.
             try { return TMP_Settings.defaultFontAsset; } catch { return null; }

@@ -276,7 +276,7 @@ public class NotepadFeature : Feature
     private void WhileOpen()
     {
         CodeGuard.Tick(afterGame: false);
-        Estate.CancelRecordingHold();
+        Estate.CancelKeypadHold();
         if (GamePointer.Texture != null) GamePointer.Hide();
         if (!Watchdog()) return;
 
@@ -348,7 +348,7 @@ public class NotepadFeature : Feature
     private void WhileClosing()
     {
         CodeGuard.Tick(afterGame: false);
-        Estate.CancelRecordingHold();
+        Estate.CancelKeypadHold();
 
         // Unfreezes once the keys and mouse buttons have been released for two frames and a
         // short delay has passed, or after at most a second.

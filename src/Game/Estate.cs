@@ -62,7 +62,7 @@ internal static class Estate
     /// <summary>
     /// Cancels the Global Manager's keypad hold when it is waiting in it.
     /// </summary>
-    public static void CancelRecordingHold()
+    public static void CancelKeypadHold()
     {
         PlayMakerFSM gm = Gm;
         // The event is sent only while the FSM is in the hold state, so other states never receive

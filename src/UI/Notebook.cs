@@ -43,7 +43,7 @@ internal sealed class Notebook
     private bool _rowsStale = true;
 
     // The note open in the editor.
-    private readonly TextBuffer _buffer = new(Notebook.MaxNoteLength);
+    private readonly TextBuffer _buffer = new(MaxNoteLength);
     private Note? _editing;
 
     // Whether the note being edited is already in the store.

@@ -70,8 +70,7 @@ namespace BluePrinceNotes.UI
             if (_root != null && _text != null && _text.font != null) return true;
             Destroy();
 
-            bool generic;
-            TMP_FontAsset font = NotepadView.FindFont(fontName, out generic);
+            TMP_FontAsset font = NotepadView.FindFont(fontName, out _);
             if (font == null) return false;
 
             _root = new GameObject("BluePrinceNotes Toast");

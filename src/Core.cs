@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using BluePrinceNotes.Features;
-using HarmonyLib;
 using MelonLoader;
-using UnityEngine;
 
 [assembly: MelonInfo(typeof(BluePrinceNotes.Core), "BluePrinceNotes", "1.0.0", "")]
 

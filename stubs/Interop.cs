@@ -39,9 +39,3 @@ namespace Il2CppInterop.Runtime
         public static uint il2cpp_field_get_offset(IntPtr field) => throw None();
     }
 }
-
-namespace Il2CppInterop.Runtime.Injection
-{
-    // The mod imports this namespace; nothing in it is called.
-    public static class ClassInjector { }
-}

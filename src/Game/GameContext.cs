@@ -1,8 +1,5 @@
 using System.Globalization;
-using System.Linq;
-using System.Text.Json.Nodes;
 using Il2Cpp;
-using Il2CppHutongGames.PlayMaker;
 using Il2CppTMPro;
 using UnityEngine;
 using BluePrinceNotes.Notes;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using Il2Cpp;
 using Il2CppHutongGames.PlayMaker;
 using UnityEngine;
@@ -65,7 +64,7 @@ internal static class Player
     /// <summary>
     /// Null when the FSM or flag is missing; false only when the flag is read as false.
     /// </summary>
-    public static bool? Frozen => (Fsm != null && _frozen != null) ? _frozen.Value : (bool?)null;
+    public static bool? Frozen => (Fsm != null && _frozen != null) ? _frozen.Value : null;
 
     public static bool IsQuickFrozen(string state) => state != null && QuickFrozenStates.Contains(state);
     public static bool IsFreeState(string state) => state != null && FreeStates.Contains(state);

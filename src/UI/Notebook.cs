@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BluePrinceNotes.Notes;
 using BluePrinceNotes.Game;
-using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;
 

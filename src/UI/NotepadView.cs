@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Il2CppTMPro;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using UnityEngine.TextCore;
@@ -89,7 +87,6 @@ namespace BluePrinceNotes.UI
         private static Sprite _markSprite;
         private static string _paperKey;
         private static Task<(byte[] px, int w, int h, string key)> _paperTask;
-        private static string _paperTaskKey;
         private static bool _paperFailed;
 
         private bool _followCaret = true;
@@ -399,7 +396,6 @@ namespace BluePrinceNotes.UI
             if (_paperKey != key && _paperTask == null && !_paperFailed)
             {
                 var geom = g;
-                _paperTaskKey = key;
                 // The geometry is copied to a local, so the lambda captures a snapshot and not the
                 // mutable field.
                 _paperTask = Task.Run(() => (px: NotebookPaper.Build(geom, out int w, out int h), w, h, key));
